@@ -1,0 +1,8 @@
+namespace EldaNix.Client
+{
+    public class AckTimeOutObject
+    {
+        public string msgID;
+        public int timeout;
+    }
+}

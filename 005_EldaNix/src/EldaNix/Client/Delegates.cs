@@ -1,0 +1,4 @@
+namespace EldaNix.Client
+{
+    public delegate void StringDelegate(object sender, string data);
+}

@@ -1,0 +1,6 @@
+namespace EldaNix.MessageHandler
+{
+    public class Acknowledgement
+    {
+    }
+}

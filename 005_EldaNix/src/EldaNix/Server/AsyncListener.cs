@@ -1,0 +1,406 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Text;
+using System.IO;
+using System.Threading;
+using System.Net;
+using System.Net.Sockets;
+using System.Collections;
+using EldaNix.MessageHandler;
+using EldaNix.Hashing;
+using ICSharpCode.SharpZipLib.GZip;
+using ICSharpCode.SharpZipLib.Zip;
+
+
+namespace EldaNix.Server
+{
+    public class AsyncListener
+    {
+        public static List<ModuleInfo> Modules = new List<ModuleInfo>();
+        #region Variable declaration and Delegate
+
+        public static string ServerIP = string.Empty;
+        public static int IDCount = 0;
+        public static List<int> reUsedID = new List<int>();
+        public static Logging.Logger Logger;
+        // Thread signal.
+        public static ManualResetEvent allDone = new ManualResetEvent(false);
+
+        public static List<ServerModule> clients = new List<ServerModule>();
+        #endregion
+
+        #region Constructors
+        public AsyncListener()
+        {
+        }
+
+
+        #endregion
+
+        #region Functionality
+        public static void StartListening(int portNumber)
+        {
+            //Getting IP of the Host
+            Console.WriteLine("Initializing EldaNix");
+            Logger = new Logging.Logger("EldaNixr.Net.log", 1024);
+            Logger.LogLvl = Logging.LogType.INFO;
+            try
+            {
+                Logger.Info("EldaNix Startup");
+                Console.WriteLine("EldaNix Startup");
+                string strHostName = Dns.GetHostName();
+                Console.WriteLine(strHostName);
+                IPHostEntry host = Dns.GetHostEntry(strHostName);
+                IPAddress ipAddress = IPAddress.Parse("0.0.0.0");
+
+                ServerIP = ipAddress.ToString();
+                Console.WriteLine("Listening on - " + ServerIP + ":" + portNumber);
+                IPEndPoint localEndPoint = new IPEndPoint(ipAddress, portNumber);
+
+                // Create a TCP/IP socket.
+                Socket listener = new Socket(AddressFamily.InterNetwork,
+                    SocketType.Stream, ProtocolType.Tcp);
+
+                // Bind the socket to the local endpoint and listen for incoming connections.
+                listener.Bind(localEndPoint);
+                listener.Listen(10);
+
+
+
+                while (true)
+                {
+                    // Set the event to nonsignaled state.
+                    allDone.Reset();
+
+                    // Start an asynchronous socket to listen for connections.
+                    listener.BeginAccept(
+                        new AsyncCallback(AcceptCallback),
+                        listener);
+
+                    // Wait until a connection is made before continuing.
+                    allDone.WaitOne();
+                }
+            }
+            catch (Exception e)
+            {
+                Logger.Error("StartListenning, ");
+                Logger.Error("Error:" + Environment.NewLine + e.Message + Environment.NewLine + "Stack Trace:" + Environment.NewLine + e.StackTrace);
+
+            }
+
+        }
+
+        public static void AcceptCallback(IAsyncResult ar)
+        {
+            try
+            {
+                // Get the socket that handles the client request.
+                Socket listener = (Socket)ar.AsyncState;
+                Socket handler = listener.EndAccept(ar);
+
+                // Create the state object.
+                StateObject state = new StateObject();
+                state.workSocket = handler;
+
+                HandShake handShake = new HandShake( );
+                if (reUsedID.Count > 0)
+                {
+                    handShake.ClientID = reUsedID[0].ToString( );
+                    reUsedID.RemoveAt(0);
+                }
+                else
+                    handShake.ClientID = (IDCount++).ToString( );
+
+                Header handShakeHeader = new Header( );
+                handShakeHeader.MessageAction = "Hand Shaking";
+                handShakeHeader.MessageType = "handShake";
+
+                Send(handler, handShakeHeader.ToString() + handShake.ToString());
+
+                handler.BeginReceive(state.buffer, 0, 512, 0, new AsyncCallback(ReceiveCallback), state);
+            }
+            catch (Exception ex)
+            {
+                Logger.Error("AcceptCallback, Listner");
+                Logger.Error("Error:" + Environment.NewLine + ex.Message + Environment.NewLine + "Stack Trace:" + Environment.NewLine + ex.StackTrace);
+            }
+        }
+
+        private static void ReceiveCallback(IAsyncResult ar)
+        {
+            try
+            {
+                String content = string.Empty;
+                StateObject state = (StateObject)ar.AsyncState;
+                Socket handler = state.workSocket;
+                int iRx = 0;
+                try
+                {
+                    iRx = handler.EndReceive(ar);
+                }
+                catch
+                { }
+
+                if (iRx > 0)
+                {
+                    #region buffer and deBuffer Massage
+                    byte[] buffer = new byte[1024];
+                    int bufferCount = 0;
+                    int bufferSize = 0;
+                    string outString = string.Empty;
+                    try
+                    {
+                        bufferSize = int.Parse(Encoding.ASCII.GetString(state.buffer, 0, 6));
+                    }
+                    catch
+                    {
+                        if (bufferCount > 6)
+                        {
+                            bufferSize = int.Parse(Encoding.ASCII.GetString(buffer, 0, 6));
+                        }
+                        else
+                        {
+                            byte[] tmpBuffer = new byte[iRx + bufferCount];
+                            System.Buffer.BlockCopy(buffer, 0, tmpBuffer, 0, bufferCount);
+                            System.Buffer.BlockCopy(state.buffer, 0, tmpBuffer, bufferCount, iRx);
+                            bufferSize = int.Parse(Encoding.ASCII.GetString(tmpBuffer, 0, 6));
+
+                            tmpBuffer = null;
+                        }
+                    }
+                    if (bufferSize > iRx + bufferCount)
+                    {
+                        System.Buffer.BlockCopy(state.buffer, 0, buffer, bufferCount, iRx);
+                        bufferCount = bufferCount + iRx;
+                    }
+                    else if (bufferSize == iRx + bufferCount)
+                    {
+                        System.Buffer.BlockCopy(state.buffer, 0, buffer, bufferCount, iRx);
+                        bufferCount = bufferCount + iRx;
+
+                        outString = deflateBytes(buffer);
+                        buffer = new byte[1024];
+                        bufferCount = 0;
+                        bufferSize = 0;
+                    }
+                    else if (bufferSize < iRx + bufferCount)
+                    {
+                        System.Buffer.BlockCopy(state.buffer, 0, buffer, bufferCount, iRx);
+                        bufferCount = bufferCount + iRx;
+                        while (true)
+                        {
+                            int tmpSize = 0;
+                            if (bufferCount > 6)
+                            {
+                                tmpSize = int.Parse(Encoding.ASCII.GetString(buffer, 0, 6));
+                            }
+                            else
+                            {
+                                break;
+                            }
+
+                            if (bufferCount < tmpSize)
+                            {
+                                bufferSize = tmpSize;
+                                break;
+                            }
+
+                            byte[] deBuffer = new byte[tmpSize];
+                            System.Buffer.BlockCopy(buffer, 0, deBuffer, 0, tmpSize);
+                            string tmpDeBufferString = deflateBytes(deBuffer);
+                            outString += tmpDeBufferString.Trim() + "<delem>";
+                            tmpDeBufferString = null;
+
+                            bufferCount = bufferCount - tmpSize;
+
+                            if (bufferCount == 0)
+                            {
+                                bufferSize = 0;
+                                buffer = new byte[1024];
+                                break;
+                            }
+
+                            byte[] tmpBuffer = new byte[bufferCount];
+                            System.Buffer.BlockCopy(buffer, tmpSize, tmpBuffer, 0, tmpBuffer.Length);
+                            buffer = new byte[1024];
+                            System.Buffer.BlockCopy(tmpBuffer, 0, buffer, 0, bufferCount);
+                        }
+                    }
+                    state.buffer = new byte[1024];
+                    #endregion
+
+                    if (outString != string.Empty)
+                    {
+                        string[] outStrings = outString.Split(new string[] { "<delem>" }, StringSplitOptions.RemoveEmptyEntries);
+                        for (int stringNo = 0; stringNo < outStrings.Length; stringNo++)
+                        {
+                            Logger.Info("(RECEIVE)" + outStrings[stringNo]);
+                            #region Parse Meassge Strings
+
+                            string tmpString = outStrings[stringNo];
+
+                            HandShake clientHandShake = HandShake.Parse(tmpString);// The handShake info and client ID
+
+                            Logger.Info("Client Connect : " + handler.RemoteEndPoint.Serialize().ToString());
+                            Logger.Info("Client Count : " + clients.Count);
+
+                            Console.WriteLine("Client Connect : " + handler.RemoteEndPoint.Serialize().ToString());
+                            Console.WriteLine("Client Count : " + clients.Count);
+
+                            ServerModule nowClient = new ServerModule();
+                            nowClient.HandShakeOver(clientHandShake);
+                            nowClient.WorkSocket = handler;
+                            MessageHandlerModule MsgHandler = new DefaultHandler();
+                            nowClient.AddMsgHandler(MsgHandler);
+                            clients.Add(nowClient);
+
+                            allDone.Set();
+
+                            nowClient.StartReceive();
+                            #endregion
+                        }
+                    }
+                    else
+                    {
+                        handler.BeginReceive(state.buffer, 0, 512, 0, new AsyncCallback(ReceiveCallback), state);
+                    }
+                }
+            }
+            catch (Exception ex)
+            {
+                Logger.Error("ReceiveCallBack, Listner");
+                Logger.Error("Error:" + Environment.NewLine + ex.Message + Environment.NewLine + "Stack Trace:" + Environment.NewLine + ex.StackTrace);
+                allDone.Set();
+            }
+        }
+
+        private static string deflateBytes(byte[] wBuffer)
+        {
+            try
+            {
+                string outString = string.Empty;
+                int tmpBUfferSize = int.Parse(Encoding.ASCII.GetString(wBuffer, 0, 6));
+                int CRCsize = int.Parse(Encoding.ASCII.GetString(wBuffer, 6, 2));
+                byte[] rBufferCRC = new byte[CRCsize];
+                Buffer.BlockCopy(wBuffer, 8, rBufferCRC, 0, CRCsize);
+
+                byte[] rBufferLen = new byte[20];
+                System.Buffer.BlockCopy(wBuffer, 8 + CRCsize, rBufferLen, 0, 20);
+
+                byte[] rBuffer = new byte[tmpBUfferSize - (8 + CRCsize + 20)];
+                System.Buffer.BlockCopy(wBuffer, 8 + CRCsize + 20, rBuffer, 0, tmpBUfferSize - (8 + CRCsize + 20));
+
+                Crc32 crc32 = new Crc32();
+                byte[] rCrcCode = crc32.ComputeHash(rBuffer);
+
+                int DBuffersize = int.Parse(Encoding.ASCII.GetString(rBufferLen));
+                byte[] nowBytes = new byte[DBuffersize];
+
+                MemoryStream nowStrream = new MemoryStream(rBuffer);
+                nowStrream.Seek(0, SeekOrigin.Begin);
+
+                String nowStreamString = Encoding.ASCII.GetString(rBuffer);
+
+                GZipInputStream gzipinput = new GZipInputStream(nowStrream);
+                int numRead = 0;
+                int numRemain = nowBytes.Length;
+                while (true)
+                {
+                    int b = gzipinput.Read(nowBytes, numRead, numRemain);
+                    if (b > 0)
+                    {
+                        numRead = numRead + b;
+                        numRemain = numRemain - b;
+                    }
+                    else
+                    {
+                        break;
+                    }
+                }
+                outString = Encoding.ASCII.GetString(nowBytes);
+                return outString;
+            }
+            catch (Exception ex)
+            {
+                Logger.Error("deflateBytes, ServerModule.cs Line:562");
+                Logger.Error("Error:" + Environment.NewLine + ex.Message + Environment.NewLine + "Stack Trace:" + Environment.NewLine + ex.StackTrace);
+                return "";
+            }
+        }
+
+        public static void Send(Socket workSocket, String message)
+        {
+            try
+            {
+                Logger.Info("(SEND)" + message);
+                // Convert the string data to byte data using ASCII encoding.
+                byte[] wBuffer = Encoding.ASCII.GetBytes(message);
+
+                byte[] rBuffer = new byte[(message.Length)];
+
+                MemoryStream nowStream = new MemoryStream();
+                GZipOutputStream gzipout = new GZipOutputStream(nowStream);
+                gzipout.Write(Encoding.ASCII.GetBytes(message), 0, message.Length);
+                gzipout.Flush();
+
+                gzipout.Finish();
+
+                byte[] tmpBytes = nowStream.GetBuffer();
+                byte[] zipBytes = new byte[gzipout.Length];
+                Buffer.BlockCopy(tmpBytes, 0, zipBytes, 0, (int)gzipout.Length);
+
+                Crc32 crc32 = new Crc32();
+                byte[] Hash = crc32.ComputeHash(zipBytes);
+
+                byte[] wBufferCRC = new byte[8 + Hash.Length];
+                int CRClen = wBufferCRC.Length;
+                int zipBytesLen = (int)gzipout.Length;
+                int wBufferSize = (CRClen + zipBytesLen + 20);
+
+                byte[] wBufferPadSize = new byte[2];
+                wBufferPadSize = Encoding.ASCII.GetBytes(Hash.Length.ToString());
+                byte[] wBufferSizeBytes = new byte[6];
+                wBufferSizeBytes = Encoding.ASCII.GetBytes(wBufferSize.ToString());
+                Buffer.BlockCopy(wBufferSizeBytes, 0, wBufferCRC, 0, wBufferSizeBytes.Length);
+                Buffer.BlockCopy(wBufferPadSize, 0, wBufferCRC, 6, wBufferPadSize.Length);
+
+                Buffer.BlockCopy(Hash, 0, wBufferCRC, 8, Hash.Length);
+
+                byte[] wBufferLen = new byte[20];
+                wBufferLen = Encoding.ASCII.GetBytes(message.Length.ToString());
+                byte[] sendBytes = new byte[gzipout.Length + wBufferCRC.Length + 20];
+                Buffer.BlockCopy(wBufferCRC, 0, sendBytes, 0, wBufferCRC.Length);
+                Buffer.BlockCopy(wBufferLen, 0, sendBytes, wBufferCRC.Length, wBufferLen.Length);
+                Buffer.BlockCopy(zipBytes, 0, sendBytes, wBufferCRC.Length + 20, zipBytes.Length);
+                // Begin sending the data to the remote device.
+                workSocket.BeginSend(sendBytes, 0, sendBytes.Length, 0, new AsyncCallback(SendCallback), workSocket);
+            }
+            catch (Exception ex)
+            {
+                Logger.Error("Send, Listner, Message: " + Environment.NewLine + message);
+                Logger.Error("Error:" + Environment.NewLine + ex.Message + Environment.NewLine + "Stack Trace:" + Environment.NewLine + ex.StackTrace);
+            }
+        }
+
+        private static void SendCallback(IAsyncResult ar)
+        {
+            try
+            {
+                // Retrieve the socket from the state object.
+                Socket handler = (Socket)ar.AsyncState;
+
+                // Complete sending the data to the remote device.
+                int bytesSent = handler.EndSend(ar);
+            }
+            catch (Exception ex)
+            {
+                Logger.Error("SendCallback, Listner");
+                Logger.Error("Error:" + Environment.NewLine + ex.Message + Environment.NewLine + "Stack Trace:" + Environment.NewLine + ex.StackTrace);
+            }
+        }
+
+
+        #endregion
+    }
+}

@@ -1,0 +1,20 @@
+using System.Text;
+using System.Net.Sockets;
+namespace EldaNix.Server
+{
+    // State object for reading client data asynchronously  
+    public class StateObject
+    {
+        // Client  socket.  
+        public Socket workSocket = null;
+
+        // Size of receive buffer.  
+        public const int BufferSize = 512;
+
+        // Receive buffer.  
+        public byte[] buffer = new byte[BufferSize];
+
+        // Received data string.  
+        public StringBuilder sb = new StringBuilder();
+    } 
+}

@@ -1,0 +1,4 @@
+namespace Logging
+{
+    public enum LogType { INFO , WARNING , ERROR , FATAL }
+}
