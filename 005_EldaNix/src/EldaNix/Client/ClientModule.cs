@@ -17,8 +17,6 @@ using EldaNix.Server;
 
 namespace EldaNix.Client
 {
-    public delegate void StringDelegate(ClientModule cm, string s);
-
     /// <summary>
     /// The entry point of a client library to allow clients
     /// to interact with an EldaNix.Server system.
