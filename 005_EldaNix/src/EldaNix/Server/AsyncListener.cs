@@ -225,6 +225,8 @@ namespace EldaNix.Server
                             System.Buffer.BlockCopy(buffer, tmpSize, tmpBuffer, 0, tmpBuffer.Length);
                             buffer = new byte[1024];
                             System.Buffer.BlockCopy(tmpBuffer, 0, buffer, 0, bufferCount);
+                            // the handshake is the first frame: what follows is for the new client's ServerModule
+                            break;
                         }
                     }
                     state.buffer = new byte[1024];
@@ -257,7 +259,9 @@ namespace EldaNix.Server
 
                             allDone.Set();
 
-                            nowClient.StartReceive();
+                            byte[] received = new byte[bufferCount];
+                            System.Buffer.BlockCopy(buffer, 0, received, 0, bufferCount);
+                            nowClient.StartReceive(received);
                             #endregion
                         }
                     }

@@ -219,11 +219,17 @@ namespace EldaNix.Server
         #endregion
 
         #region Receive Methods
-        public void StartReceive()
+        public void StartReceive(byte[] received = null)
         {
             try
             {
                 this.SendACK("handShake", "Handshake Complete", "0", this.ClientIP, "ListeningServer");
+                if (received != null && received.Length > 0)
+                {
+                    // what the client sent right after its handshake, in the same read
+                    Buffer.BlockCopy(received, 0, this.buffer, 0, received.Length);
+                    this.Receive(received.Length);
+                }
                 Thread thread1 = new Thread(new ThreadStart(this.ReceiveThreadWork));
                 thread1.IsBackground = true;
                 thread1.Start();
@@ -281,94 +287,7 @@ namespace EldaNix.Server
                 }
                 if (bytesRead > 0)
                 {
-                    string str2 = string.Empty;
-                    try
-                    {
-                        this.bbmsgSize = int.Parse(Encoding.ASCII.GetString(this.buffer, 0, 6));
-                    }
-                    catch
-                    {
-                        if (this.backBufferCount > 6)
-                        {
-                            this.bbmsgSize = int.Parse(Encoding.ASCII.GetString(this.backBuffer, 0, 6));
-                        }
-                        else
-                        {
-                            byte[] initialValue = new byte[checked(this.backBufferCount + bytesRead)];
-                            Buffer.BlockCopy(this.backBuffer, 0, initialValue, 0, this.backBufferCount);
-                            Buffer.BlockCopy(this.buffer, 0, initialValue, this.backBufferCount, bytesRead);
-                            this.bbmsgSize = int.Parse(Encoding.ASCII.GetString(initialValue, 0, 6));
-                            initialValue = null;
-                        }
-                    }
-                    if (this.bbmsgSize > (this.backBufferCount + bytesRead))
-                    {
-                        this.EnsureBackBufferCapacity(this.backBufferCount + bytesRead);
-                        Buffer.BlockCopy(this.buffer, 0, this.backBuffer, this.backBufferCount, bytesRead);
-                        this.backBufferCount += bytesRead;
-                    }
-                    else if (this.bbmsgSize == (this.backBufferCount + bytesRead))
-                    {
-                        this.EnsureBackBufferCapacity(this.backBufferCount + bytesRead);
-                        Buffer.BlockCopy(this.buffer, 0, this.backBuffer, this.backBufferCount, bytesRead);
-                        this.backBufferCount += bytesRead;
-                        str2 = deflateBytes(this.backBuffer);
-                        this.backBuffer = new byte[0x2800];
-                        this.backBufferCount = 0;
-                        this.bbmsgSize = 0;
-                    }
-                    else if (this.bbmsgSize < (this.backBufferCount + bytesRead))
-                    {
-                        this.EnsureBackBufferCapacity(this.backBufferCount + bytesRead);
-                        Buffer.BlockCopy(this.buffer, 0, this.backBuffer, this.backBufferCount, bytesRead);
-                        this.backBufferCount += bytesRead;
-                        while (true)
-                        {
-                            int count = 0;
-                            if (this.backBufferCount <= 6)
-                            {
-                                break;
-                            }
-                            count = int.Parse(Encoding.ASCII.GetString(this.backBuffer, 0, 6));
-                            if (count <= 0)
-                            {
-                                this.backBuffer = new byte[0x2800];
-                                this.backBufferCount = 0;
-                                this.bbmsgSize = 0;
-                                throw new InvalidDataException("Invalid frame size: " + count.ToString());
-                            }
-                            if (this.backBufferCount < count)
-                            {
-                                this.bbmsgSize = count;
-                                break;
-                            }
-                            byte[] dst = new byte[count];
-                            Buffer.BlockCopy(this.backBuffer, 0, dst, 0, count);
-                            string str3 = deflateBytes(dst);
-                            str2 = str2 + str3.Trim() + "<delem>";
-                            this.backBufferCount -= count;
-                            if (this.backBufferCount == 0)
-                            {
-                                this.bbmsgSize = 0;
-                                this.backBuffer = new byte[0x2800];
-                                break;
-                            }
-                            byte[] buffer3 = new byte[this.backBufferCount];
-                            Buffer.BlockCopy(this.backBuffer, count, buffer3, 0, buffer3.Length);
-                            this.backBuffer = new byte[Math.Max(0x2800, this.backBufferCount)];
-                            Buffer.BlockCopy(buffer3, 0, this.backBuffer, 0, this.backBufferCount);
-                        }
-                    }
-                    this.buffer = new byte[bufferSize];
-                    if (str2 != string.Empty)
-                    {
-                        string[] strArray = str2.Split(new string[] { "<delem>" }, StringSplitOptions.RemoveEmptyEntries);
-                        for (int i = 0; i < strArray.Length; i++)
-                        {
-                            AsyncListener.Logger.Info("(RECEIVE)" + strArray[i]);
-                            this.MessageHandler(strArray[i]);
-                        }
-                    }
+                    this.Receive(bytesRead);
                     Thread.Sleep(50);
                     this.allDone.Set();
                 }
@@ -386,6 +305,101 @@ namespace EldaNix.Server
                     this.Dispose();
                 }
                 this.allDone.Set();
+            }
+        }
+
+        /// <summary>
+        /// Takes the frames out of the bytesRead bytes in buffer and hands each message to MessageHandler.
+        /// </summary>
+        private void Receive(int bytesRead)
+        {
+            string str2 = string.Empty;
+            try
+            {
+                this.bbmsgSize = int.Parse(Encoding.ASCII.GetString(this.buffer, 0, 6));
+            }
+            catch
+            {
+                if (this.backBufferCount > 6)
+                {
+                    this.bbmsgSize = int.Parse(Encoding.ASCII.GetString(this.backBuffer, 0, 6));
+                }
+                else
+                {
+                    byte[] initialValue = new byte[checked(this.backBufferCount + bytesRead)];
+                    Buffer.BlockCopy(this.backBuffer, 0, initialValue, 0, this.backBufferCount);
+                    Buffer.BlockCopy(this.buffer, 0, initialValue, this.backBufferCount, bytesRead);
+                    this.bbmsgSize = int.Parse(Encoding.ASCII.GetString(initialValue, 0, 6));
+                    initialValue = null;
+                }
+            }
+            if (this.bbmsgSize > (this.backBufferCount + bytesRead))
+            {
+                this.EnsureBackBufferCapacity(this.backBufferCount + bytesRead);
+                Buffer.BlockCopy(this.buffer, 0, this.backBuffer, this.backBufferCount, bytesRead);
+                this.backBufferCount += bytesRead;
+            }
+            else if (this.bbmsgSize == (this.backBufferCount + bytesRead))
+            {
+                this.EnsureBackBufferCapacity(this.backBufferCount + bytesRead);
+                Buffer.BlockCopy(this.buffer, 0, this.backBuffer, this.backBufferCount, bytesRead);
+                this.backBufferCount += bytesRead;
+                str2 = deflateBytes(this.backBuffer);
+                this.backBuffer = new byte[0x2800];
+                this.backBufferCount = 0;
+                this.bbmsgSize = 0;
+            }
+            else if (this.bbmsgSize < (this.backBufferCount + bytesRead))
+            {
+                this.EnsureBackBufferCapacity(this.backBufferCount + bytesRead);
+                Buffer.BlockCopy(this.buffer, 0, this.backBuffer, this.backBufferCount, bytesRead);
+                this.backBufferCount += bytesRead;
+                while (true)
+                {
+                    int count = 0;
+                    if (this.backBufferCount <= 6)
+                    {
+                        break;
+                    }
+                    count = int.Parse(Encoding.ASCII.GetString(this.backBuffer, 0, 6));
+                    if (count <= 0)
+                    {
+                        this.backBuffer = new byte[0x2800];
+                        this.backBufferCount = 0;
+                        this.bbmsgSize = 0;
+                        throw new InvalidDataException("Invalid frame size: " + count.ToString());
+                    }
+                    if (this.backBufferCount < count)
+                    {
+                        this.bbmsgSize = count;
+                        break;
+                    }
+                    byte[] dst = new byte[count];
+                    Buffer.BlockCopy(this.backBuffer, 0, dst, 0, count);
+                    string str3 = deflateBytes(dst);
+                    str2 = str2 + str3.Trim() + "<delem>";
+                    this.backBufferCount -= count;
+                    if (this.backBufferCount == 0)
+                    {
+                        this.bbmsgSize = 0;
+                        this.backBuffer = new byte[0x2800];
+                        break;
+                    }
+                    byte[] buffer3 = new byte[this.backBufferCount];
+                    Buffer.BlockCopy(this.backBuffer, count, buffer3, 0, buffer3.Length);
+                    this.backBuffer = new byte[Math.Max(0x2800, this.backBufferCount)];
+                    Buffer.BlockCopy(buffer3, 0, this.backBuffer, 0, this.backBufferCount);
+                }
+            }
+            this.buffer = new byte[bufferSize];
+            if (str2 != string.Empty)
+            {
+                string[] strArray = str2.Split(new string[] { "<delem>" }, StringSplitOptions.RemoveEmptyEntries);
+                for (int i = 0; i < strArray.Length; i++)
+                {
+                    AsyncListener.Logger.Info("(RECEIVE)" + strArray[i]);
+                    this.MessageHandler(strArray[i]);
+                }
             }
         }
 
