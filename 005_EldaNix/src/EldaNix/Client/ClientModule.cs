@@ -215,7 +215,7 @@ namespace EldaNix.Client
             try
             {
                 Thread.Sleep(1000);
-                while (useIsAlive && Client.Connected)
+                while (useIsAlive)
                 {
                     Thread.Sleep(IsAliveTimeOut);
                     if (!Client.Poll(-1, SelectMode.SelectWrite) || !Client.Connected)
@@ -227,6 +227,13 @@ namespace EldaNix.Client
                 }
             }
             catch { }
+
+            // reconnect on a fresh socket until connected or Disconnect() is called
+            while (_reconnect && !disconnectIt && !Client.Connected)
+            {
+                Client = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
+                Connect(pvtEndPoint);
+            }
         }
         #endregion
 
@@ -243,7 +250,12 @@ namespace EldaNix.Client
 
                 // Read data from the remote device.
                 int bytesRead = client.EndReceive(ar);
-
+                if (bytesRead == 0)
+                {
+                    // the server closed the connection: stop reading, and let IsAlive see it
+                    client.Shutdown(SocketShutdown.Both);
+                    return;
+                }
 
 
 
@@ -674,6 +686,8 @@ namespace EldaNix.Client
             {
                 logger.Error("SendCallback, ");
                 logger.Error("Error:\r\n" + ex.Message + "\r\nStack Trace:\r\n" + ex.StackTrace);
+                // the send is over all the same: Send must not wait for it
+                clientDone.Set();
             }
         }
 
