@@ -255,6 +255,8 @@ namespace EldaNix.Server
                             nowClient.WorkSocket = handler;
                             MessageHandlerModule MsgHandler = new DefaultHandler();
                             nowClient.AddMsgHandler(MsgHandler);
+                            foreach (ModuleInfo module in Modules)
+                                nowClient.AddMsgHandler(module.ModuleType);
                             clients.Add(nowClient);
 
                             allDone.Set();
@@ -269,6 +271,11 @@ namespace EldaNix.Server
                     {
                         handler.BeginReceive(state.buffer, 0, 512, 0, new AsyncCallback(ReceiveCallback), state);
                     }
+                }
+                else
+                {
+                    // closed before its handshake: let the accept loop go on
+                    allDone.Set();
                 }
             }
             catch (Exception ex)

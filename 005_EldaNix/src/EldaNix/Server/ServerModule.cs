@@ -279,6 +279,9 @@ namespace EldaNix.Server
                 }
                 catch
                 {
+                }
+                if (bytesRead == 0)
+                {
                     AsyncListener.Logger.Info(string.Concat(new object[] { "Client Disconnected ID:", this.ClientID, ", IP:", this.ClientIP, ", Type:", this.ClientType }));
                     AsyncListener.reUsedID.Add(this.ClientID);
                     AsyncListener.clients.Remove(this);
