@@ -1,7 +1,11 @@
 using System;
 using System.Collections.Concurrent;
+using System.Net.Sockets;
 using System.Text;
+using System.Threading;
+using EldaNix.Client;
 using EldaNix.MessageHandler;
+using EldaNix.Server;
 using Xunit;
 
 namespace EldaNix.Tests
@@ -9,9 +13,9 @@ namespace EldaNix.Tests
     [Collection("Listener")]
     public class ConnectionTests
     {
-        private class Recorder : MessageHandlerModule
+        public class Recorder : MessageHandlerModule
         {
-            public BlockingCollection<string> Messages = new BlockingCollection<string>();
+            public static BlockingCollection<string> Messages = new BlockingCollection<string>();
 
             public Recorder()
             {
@@ -63,19 +67,70 @@ namespace EldaNix.Tests
         }
 
         [Fact]
-        public void MessageActionRoutesByMessageType()
+        public void RegisteredModuleGetsMessagesOfItsTypeWithAnAction()
         {
+            ModuleInfo info = new ModuleInfo();
+            info.ModuleType = "Recorded";
+            info.ClassName = typeof(Recorder).FullName;
+            info.Module = typeof(Recorder).Assembly;
+            AsyncListener.Modules.Add(info);
             Peer peer = new Peer();
-            Recorder recorder = new Recorder();
-            peer.OnServer().AddMsgHandler(recorder);
+            peer.OnServer();
+            AsyncListener.Modules.Remove(info);
             Header header = new Header();
             header.MessageType = "Recorded";
             header.MessageAction = "Store";
 
             peer.Module.Send(header + "kept");
             string message;
-            Assert.True(recorder.Messages.TryTake(out message, 5000));
+            Assert.True(Recorder.Messages.TryTake(out message, 5000));
             Assert.EndsWith("kept", message);
+        }
+
+        [Fact]
+        public void ClientSurvivesTheServerClosingAndReconnects()
+        {
+            ClientModule module = new ClientModule();
+            module.Reconnect = true;
+            int connects = 0;
+            ManualResetEvent disconnected = new ManualResetEvent(false);
+            module.OnConnect += (sender, data) => connects++;
+            module.OnDisconnect += (sender, data) => disconnected.Set();
+            Peer peer = new Peer(module, ListenerFixture.Port);
+
+            peer.OnServer().WorkSocket.Shutdown(SocketShutdown.Both);
+
+            Assert.True(disconnected.WaitOne(5000));
+            for (int i = 0; i < 100 && connects < 2; i++)
+                Thread.Sleep(50);
+            Assert.Equal(2, connects);
+            Assert.True(peer.WaitFor("Handshake Complete"));
+            module.Reconnect = false;
+            module.Disconnect();
+        }
+
+        [Fact]
+        public void DisconnectedClientIsRemovedAndItsIdReused()
+        {
+            AsyncListener.reUsedID.Clear();
+            Peer peer = new Peer();
+            ServerModule onServer = peer.OnServer();
+
+            peer.Module.Disconnect();
+            for (int i = 0; i < 100 && AsyncListener.clients.Contains(onServer); i++)
+                Thread.Sleep(50);
+
+            Assert.DoesNotContain(onServer, AsyncListener.clients);
+            Assert.Equal(peer.Module.ClientID, new Peer().Module.ClientID);
+        }
+
+        [Fact]
+        public void EarlyCloseDoesNotStopAccepting()
+        {
+            new TcpClient("127.0.0.1", ListenerFixture.Port).Close();
+            Thread.Sleep(200);
+
+            Assert.True(new Peer().Module.isReady);
         }
     }
 }
