@@ -10,6 +10,8 @@ using Xunit;
 
 namespace EldaNix.Tests
 {
+    using Server = EldaNix.Net.Server.Server;
+
     /// <summary>
     /// AsyncListener is static and never stops: one listener serves every test of the collection.
     /// </summary>
@@ -19,9 +21,7 @@ namespace EldaNix.Tests
 
         public ListenerFixture()
         {
-            Thread listening = new Thread(() => AsyncListener.StartListening(Port));
-            listening.IsBackground = true;
-            listening.Start();
+            new Server(Port).Start();
             while (AsyncListener.ServerIP == string.Empty)
                 Thread.Sleep(50);
             Thread.Sleep(200);

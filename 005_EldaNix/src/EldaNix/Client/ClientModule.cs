@@ -42,6 +42,15 @@ namespace EldaNix.Client
             set { _reconnect = value; }
             get { return _reconnect; }
         }
+        private bool _secure = false;
+        /// <summary>
+        /// if true, the connection is made over TLS
+        /// </summary>
+        public bool Secure
+        {
+            set { _secure = value; }
+            get { return _secure; }
+        }
         private int _connectTimeout = 2000;
         /// <summary>
         /// number of milliseonds to run connection cycle
@@ -113,7 +122,7 @@ namespace EldaNix.Client
 
         #endregion
 
-        private Logger logger = new Logger("clientModule.log", 5);
+        protected Logger logger = new Logger("clientModule.log", 5);
         #endregion
 
         #region Constructors

@@ -49,7 +49,13 @@ namespace EldaNix.MessageHandler
                             "List of available commands :\r\n" +
                             "!repeat\t: Repeats the following text back to the client that sent it.\r\n" +
                             "!announce\t: Announces the following text to all connected clients.\r\n" +
-                            "!commands\t: This list of commands.");
+                            "!commands\t: This list of commands.\r\n" +
+                            "!version\t: The version of the server.");
+                        break;
+                    case "!VERSION":
+                        Header versionHeader = new Header();
+                        versionHeader.MessageAction = "ServerVersion";
+                        Parent.Send(versionHeader.ToString() + typeof(AsyncListener).Assembly.GetName().Version);
                         break;
                     default:
                         break;

@@ -1,0 +1,6 @@
+namespace EldaNix.Net.Messaging
+{
+    public class Header : EldaNix.MessageHandler.Header
+    {
+    }
+}
