@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Concurrent;
+using System.IO;
 using System.Net;
 using System.Threading;
 using EldaNix.Client;
@@ -66,6 +67,38 @@ namespace EldaNix.Tests
         {
             Assert.True(WaitFor("Handshake Complete"));
             return AsyncListener.clients.Find(c => c.ClientID == Module.ClientID);
+        }
+    }
+
+    public static class ConsoleOutput
+    {
+        /// <summary>
+        /// Runs the action with the console's output kept, and waits up to 5 s for the text in it.
+        /// </summary>
+        public static bool Shows(string text, Action action)
+        {
+            TextWriter console = Console.Out;
+            StringWriter output = new StringWriter();
+            Console.SetOut(output);
+            TextWriter synchronized = Console.Out;
+            try
+            {
+                action();
+                for (int i = 0; i < 100; i++)
+                {
+                    lock (synchronized)
+                    {
+                        if (output.ToString().Contains(text))
+                            return true;
+                    }
+                    Thread.Sleep(50);
+                }
+                return false;
+            }
+            finally
+            {
+                Console.SetOut(console);
+            }
         }
     }
 }

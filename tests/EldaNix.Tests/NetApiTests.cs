@@ -1,6 +1,4 @@
 using System;
-using System.IO;
-using System.Threading;
 using EldaNix.Net.Messaging;
 using EldaNix.Server;
 using Xunit;
@@ -35,20 +33,9 @@ namespace EldaNix.Tests
         {
             Client client = new Client();
             client.Connect("localhost", ListenerFixture.Port);
-            TextWriter console = Console.Out;
-            StringWriter output = new StringWriter();
-            Console.SetOut(output);
-            try
-            {
-                client.Send(new Message() { Header = new Header() { MessageType = "OpenChat" }, Body = "!repeat hello" });
-                for (int i = 0; i < 100 && !output.ToString().Contains("(Receive): hello"); i++)
-                    Thread.Sleep(50);
-            }
-            finally
-            {
-                Console.SetOut(console);
-            }
-            Assert.Contains("(Receive): hello", output.ToString());
+
+            Assert.True(ConsoleOutput.Shows("(Receive): hello", () =>
+                client.Send(new Message() { Header = new Header() { MessageType = "OpenChat" }, Body = "!repeat hello" })));
         }
     }
 }

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Net;
 using System.Net.Sockets;
+using System.Net.Security;
 using System.Text;
 using System.Threading;
 
@@ -119,6 +120,8 @@ namespace EldaNix.Client
         private ManualResetEvent receiveDone = new ManualResetEvent(false);
         public ManualResetEvent clientDone = new ManualResetEvent(false);
         private Socket Client = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
+        // What is read and written: the socket's NetworkStream, or an SslStream over it
+        private Stream workStream = null;
 
         #endregion
 
@@ -199,6 +202,14 @@ namespace EldaNix.Client
                 Socket client = (Socket)ar.AsyncState;
 
                 client.EndConnect(ar);
+                workStream = new NetworkStream(client);
+                if (_secure)
+                {
+                    // the server's certificate is self-signed: it is taken as it comes
+                    SslStream sslStream = new SslStream(workStream, false, (sender, certificate, chain, errors) => certificate != null);
+                    sslStream.AuthenticateAsClient(((IPEndPoint)client.RemoteEndPoint).Address.ToString());
+                    workStream = sslStream;
+                }
 
                 // start is alive
                 Thread aliveThread = new Thread(isAliveThread);
@@ -206,7 +217,7 @@ namespace EldaNix.Client
 
                 StateObject state = new StateObject();
                 state.workSocket = client;
-                client.BeginReceive(state.buffer, 0, StateObject.BufferSize, SocketFlags.None, new AsyncCallback(ReceiveCallback), state);
+                workStream.BeginRead(state.buffer, 0, StateObject.BufferSize, new AsyncCallback(ReceiveCallback), state);
 
                 clientDone.WaitOne();
             }
@@ -214,6 +225,8 @@ namespace EldaNix.Client
             {
                 logger.Error("ConnectCallback, ");
                 logger.Error("Error:\r\n" + ex.Message + "\r\nStack Trace:\r\n" + ex.StackTrace);
+                // not connected: Connect ends in OnConnectionTimeOut
+                ((Socket)ar.AsyncState).Close();
             }
         }
         #endregion
@@ -258,7 +271,7 @@ namespace EldaNix.Client
 
 
                 // Read data from the remote device.
-                int bytesRead = client.EndReceive(ar);
+                int bytesRead = workStream.EndRead(ar);
                 if (bytesRead == 0)
                 {
                     // the server closed the connection: stop reading, and let IsAlive see it
@@ -382,7 +395,7 @@ namespace EldaNix.Client
                 #region Original Calls
                 if (client != null && client.Connected)
                 {
-                    client.BeginReceive(state.buffer, 0, StateObject.BufferSize, SocketFlags.None, new AsyncCallback(ReceiveCallback), state);
+                    workStream.BeginRead(state.buffer, 0, StateObject.BufferSize, new AsyncCallback(ReceiveCallback), state);
                     receiveDone.WaitOne();
                 }
                 #endregion
@@ -398,7 +411,7 @@ namespace EldaNix.Client
                 Socket client = state.workSocket;
                 if (client != null && client.Connected)
                 {
-                    client.BeginReceive(state.buffer, 0, StateObject.BufferSize, SocketFlags.None, new AsyncCallback(ReceiveCallback), state);
+                    workStream.BeginRead(state.buffer, 0, StateObject.BufferSize, new AsyncCallback(ReceiveCallback), state);
                     receiveDone.WaitOne();
                 }
             }
@@ -586,7 +599,7 @@ namespace EldaNix.Client
                     Buffer.BlockCopy(cStr, 0, tmsg, msg.Length, cStr.Length);
                     Buffer.BlockCopy(compBytes, 0, tmsg, msg.Length + 20, compBytes.Length);
 
-                    Client.BeginSend(tmsg, 0, tmsg.Length, SocketFlags.None, new AsyncCallback(SendCallback), Client);
+                    workStream.BeginWrite(tmsg, 0, tmsg.Length, new AsyncCallback(SendCallback), tmsg);
                     clientDone.WaitOne();
 
                     AckTimeOutObject ato = new AckTimeOutObject();
@@ -686,9 +699,9 @@ namespace EldaNix.Client
         {
             try
             {
-                Socket client = (Socket)ar.AsyncState;
-                int bytesSent = client.EndSend(ar);
-                Console.WriteLine("Sent {0} bytes to server.", bytesSent);
+                byte[] sent = (byte[])ar.AsyncState;
+                workStream.EndWrite(ar);
+                Console.WriteLine("Sent {0} bytes to server.", sent.Length);
                 clientDone.Set();
             }
             catch (Exception ex)

@@ -6,6 +6,8 @@ using System.IO;
 using System.Threading;
 using System.Net;
 using System.Net.Sockets;
+using System.Net.Security;
+using System.Security.Cryptography.X509Certificates;
 using System.Collections;
 using EldaNix.MessageHandler;
 using EldaNix.Hashing;
@@ -28,6 +30,11 @@ namespace EldaNix.Server
         public static ManualResetEvent allDone = new ManualResetEvent(false);
 
         public static List<ServerModule> clients = new List<ServerModule>();
+
+        // The server certificate; null: plain connections
+        public static X509Certificate2 Certificate = null;
+        // How long a secure connection's client has for each step of its TLS handshake, in milliseconds
+        private const int AuthenticateTimeout = 1000;
         #endregion
 
         #region Constructors
@@ -93,15 +100,25 @@ namespace EldaNix.Server
 
         public static void AcceptCallback(IAsyncResult ar)
         {
+            Socket handler = null;
             try
             {
                 // Get the socket that handles the client request.
                 Socket listener = (Socket)ar.AsyncState;
-                Socket handler = listener.EndAccept(ar);
+                handler = listener.EndAccept(ar);
 
                 // Create the state object.
                 StateObject state = new StateObject();
                 state.workSocket = handler;
+                state.workStream = new NetworkStream(handler);
+                if (Certificate != null)
+                {
+                    SslStream sslStream = new SslStream(state.workStream);
+                    handler.ReceiveTimeout = AuthenticateTimeout;
+                    sslStream.AuthenticateAsServer(Certificate);
+                    handler.ReceiveTimeout = 0;
+                    state.workStream = sslStream;
+                }
 
                 HandShake handShake = new HandShake( );
                 if (reUsedID.Count > 0)
@@ -116,14 +133,17 @@ namespace EldaNix.Server
                 handShakeHeader.MessageAction = "Hand Shaking";
                 handShakeHeader.MessageType = "handShake";
 
-                Send(handler, handShakeHeader.ToString() + handShake.ToString());
+                Send(state.workStream, handShakeHeader.ToString() + handShake.ToString());
 
-                handler.BeginReceive(state.buffer, 0, 512, 0, new AsyncCallback(ReceiveCallback), state);
+                state.workStream.BeginRead(state.buffer, 0, 512, new AsyncCallback(ReceiveCallback), state);
             }
             catch (Exception ex)
             {
                 Logger.Error("AcceptCallback, Listner");
                 Logger.Error("Error:" + Environment.NewLine + ex.Message + Environment.NewLine + "Stack Trace:" + Environment.NewLine + ex.StackTrace);
+                // drop the connection, as if refused, and go on accepting
+                if (handler != null) handler.Close();
+                allDone.Set();
             }
         }
 
@@ -137,7 +157,7 @@ namespace EldaNix.Server
                 int iRx = 0;
                 try
                 {
-                    iRx = handler.EndReceive(ar);
+                    iRx = state.workStream.EndRead(ar);
                 }
                 catch
                 { }
@@ -253,6 +273,7 @@ namespace EldaNix.Server
                             ServerModule nowClient = new ServerModule();
                             nowClient.HandShakeOver(clientHandShake);
                             nowClient.WorkSocket = handler;
+                            nowClient.WorkStream = state.workStream;
                             MessageHandlerModule MsgHandler = new DefaultHandler();
                             nowClient.AddMsgHandler(MsgHandler);
                             foreach (ModuleInfo module in Modules)
@@ -269,7 +290,7 @@ namespace EldaNix.Server
                     }
                     else
                     {
-                        handler.BeginReceive(state.buffer, 0, 512, 0, new AsyncCallback(ReceiveCallback), state);
+                        state.workStream.BeginRead(state.buffer, 0, 512, new AsyncCallback(ReceiveCallback), state);
                     }
                 }
                 else
@@ -340,7 +361,7 @@ namespace EldaNix.Server
             }
         }
 
-        public static void Send(Socket workSocket, String message)
+        public static void Send(Stream workStream, String message)
         {
             try
             {
@@ -385,7 +406,7 @@ namespace EldaNix.Server
                 Buffer.BlockCopy(wBufferLen, 0, sendBytes, wBufferCRC.Length, wBufferLen.Length);
                 Buffer.BlockCopy(zipBytes, 0, sendBytes, wBufferCRC.Length + 20, zipBytes.Length);
                 // Begin sending the data to the remote device.
-                workSocket.BeginSend(sendBytes, 0, sendBytes.Length, 0, new AsyncCallback(SendCallback), workSocket);
+                workStream.BeginWrite(sendBytes, 0, sendBytes.Length, new AsyncCallback(SendCallback), workStream);
             }
             catch (Exception ex)
             {
@@ -398,11 +419,11 @@ namespace EldaNix.Server
         {
             try
             {
-                // Retrieve the socket from the state object.
-                Socket handler = (Socket)ar.AsyncState;
+                // Retrieve the stream from the state object.
+                Stream handler = (Stream)ar.AsyncState;
 
                 // Complete sending the data to the remote device.
-                int bytesSent = handler.EndSend(ar);
+                handler.EndWrite(ar);
             }
             catch (Exception ex)
             {

@@ -82,10 +82,10 @@ namespace EldaNix.Server
                 testobject state = new testobject();
                 state.compressedSize = data.Length;
                 state.msg = message;
-                state.socket = this.workSocket;
+                state.stream = this.workStream;
                 state.xml = originalMessage;
                 state.originalSize = originalMessage.Length;
-                this.workSocket.BeginSend(buffer8, 0, buffer8.Length, SocketFlags.None, new AsyncCallback(this.SendCallback), state);
+                this.workStream.BeginWrite(buffer8, 0, buffer8.Length, new AsyncCallback(this.SendCallback), state);
             }
             catch (Exception exception1)
             {
@@ -127,8 +127,8 @@ namespace EldaNix.Server
             try
             {
                 testobject asyncState = (testobject) ar.AsyncState;
-                Socket socket = asyncState.socket;
-                socket.EndSend(ar);
+                Stream stream = asyncState.stream;
+                stream.EndWrite(ar);
                 Console.WriteLine("Sent {3} Kb : ({4} Kb) to {2}.", new object[] { asyncState.originalSize, asyncState.compressedSize, this.ClientIP + ":" + this.ClientID.ToString() + ", " + this.ClientName, (asyncState.originalSize / 1024f).ToString("#0.00"), (asyncState.compressedSize / 1024f).ToString("#0.00") });
             }
             catch (Exception exception1)
@@ -248,7 +248,7 @@ namespace EldaNix.Server
                 while (true)
                 {
                     this.allDone.Reset();
-                    this.workSocket.BeginReceive(this.buffer, 0, bufferSize, SocketFlags.None, new AsyncCallback(this.ReadCallback), this.workSocket);
+                    this.workStream.BeginRead(this.buffer, 0, bufferSize, new AsyncCallback(this.ReadCallback), this.workStream);
                     this.allDone.WaitOne();
                 }
             }
@@ -271,11 +271,11 @@ namespace EldaNix.Server
         {
             try
             {
-                Socket asyncState = (Socket) ar.AsyncState;
+                Stream asyncState = (Stream) ar.AsyncState;
                 int bytesRead = 0;
                 try
                 {
-                    bytesRead = asyncState.EndReceive(ar);
+                    bytesRead = asyncState.EndRead(ar);
                 }
                 catch
                 {
@@ -466,6 +466,19 @@ namespace EldaNix.Server
                 this.workSocket = value;
             }
         }
+
+        /// <summary>
+        /// What is read and written: the socket's NetworkStream, or an SslStream over it
+        /// </summary>
+        public Stream WorkStream
+        {
+            get {
+                return this.workStream;
+            }
+            set {
+                this.workStream = value;
+            }
+        }
         #endregion
 
         #region Dispose
@@ -488,6 +501,7 @@ namespace EldaNix.Server
         public string ClientIP = string.Empty;
         public int ClientID = -1;
         private Socket workSocket = null;
+        private Stream workStream = null;
         private byte[] buffer = new byte[0x400];
         private byte[] backBuffer = new byte[0x2800];
         private int backBufferCount = 0;
@@ -497,7 +511,7 @@ namespace EldaNix.Server
         public class testobject
         {
             public string msg;
-            public Socket socket;
+            public Stream stream;
             public string xml;
             public int originalSize;
             public int compressedSize;

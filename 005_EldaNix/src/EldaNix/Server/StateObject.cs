@@ -1,3 +1,4 @@
+using System.IO;
 using System.Text;
 using System.Net.Sockets;
 namespace EldaNix.Server
@@ -7,6 +8,9 @@ namespace EldaNix.Server
     {
         // Client  socket.  
         public Socket workSocket = null;
+
+        // What is read and written: the socket's NetworkStream, or an SslStream over it.
+        public Stream workStream = null;
 
         // Size of receive buffer.  
         public const int BufferSize = 512;

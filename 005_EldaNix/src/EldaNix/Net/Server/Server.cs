@@ -1,3 +1,6 @@
+using System;
+using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
 using System.Threading;
 using EldaNix.Server;
 
@@ -30,9 +33,27 @@ namespace EldaNix.Net.Server
         /// </summary>
         public void Start()
         {
+            if (secure)
+                Certificate = CreateCertificate();
             Thread listening = new Thread(() => StartListening(port));
             listening.IsBackground = true;
             listening.Start();
+        }
+
+        /// <summary>
+        /// A self-signed server certificate, made in memory
+        /// </summary>
+        private static X509Certificate2 CreateCertificate()
+        {
+            using (RSA rsa = RSA.Create(2048))
+            {
+                CertificateRequest request = new CertificateRequest("CN=EldaNix.Net", rsa, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
+                using (X509Certificate2 certificate = request.CreateSelfSigned(DateTimeOffset.Now.AddDays(-1), DateTimeOffset.Now.AddYears(1)))
+                {
+                    // through PFX, so that every platform's TLS can use the key
+                    return X509CertificateLoader.LoadPkcs12(certificate.Export(X509ContentType.Pfx), null);
+                }
+            }
         }
     }
 }
