@@ -2,6 +2,7 @@ using System;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
+using System.Threading;
 using EldaNix.Client;
 using Xunit;
 
@@ -26,10 +27,12 @@ namespace EldaNix.Tests
                 server.ReceiveTimeout = 5000;
                 Assert.Equal(4, server.Receive(buffer));
                 Assert.Equal("ping", Encoding.ASCII.GetString(buffer));
+                server.Close();
+                Thread.Sleep(500);
+                client.Shutdown();
             }
             finally
             {
-                client.Shutdown();
                 listener.Stop();
             }
         }

@@ -92,7 +92,9 @@ namespace EldaNix.Client
                     else
                         client.BeginReceive(state.buffer, 0, StateObject.BufferSize, SocketFlags.None, new AsyncCallback(ReceiveCallback), state);
                 }
-                client.BeginReceive(state.buffer, 0, StateObject.BufferSize, SocketFlags.None, new AsyncCallback(ReceiveCallback), state);
+                // 0 bytes: the server closed the connection, so stop reading
+                if (bytesRead > 0)
+                    client.BeginReceive(state.buffer, 0, StateObject.BufferSize, SocketFlags.None, new AsyncCallback(ReceiveCallback), state);
                 receiveDone.WaitOne();
             }
             catch (Exception e)
