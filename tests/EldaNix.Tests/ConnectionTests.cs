@@ -32,8 +32,6 @@ namespace EldaNix.Tests
         public void HandshakeGivesAnIdAndCommandsAnswer()
         {
             Peer first = new Peer();
-            string connected = null;
-            first.Module.OnConnect += (sender, data) => connected = data;
             Peer second = new Peer();
 
             Assert.True(first.Module.isReady);
@@ -107,6 +105,29 @@ namespace EldaNix.Tests
             Assert.True(peer.WaitFor("Handshake Complete"));
             module.Reconnect = false;
             module.Disconnect();
+        }
+
+        [Fact]
+        public void OnlyTheUnacknowledgedMessageTimesOut()
+        {
+            Peer peer = new Peer();
+            ServerModule onServer = peer.OnServer();
+            BlockingCollection<string> timedOut = new BlockingCollection<string>();
+            peer.Module.OnAckTimedOut += (sender, data) => timedOut.Add(data);
+            peer.Module.ackNeed.AddRange(new[] { "1", "2" });
+            peer.Module.backLog.AddRange(new[] { "acknowledged", "unacknowledged" });
+            Header header = new Header();
+
+            header.MessageID = "1";
+            peer.Module.Send(header + "one");
+            onServer.SendACK("Test", "Done", "1", "", "test");
+            header.MessageID = "2";
+            peer.Module.Send(header + "two");
+
+            string message;
+            Assert.True(timedOut.TryTake(out message, 5000));
+            Assert.Equal("unacknowledged", message);
+            Assert.False(timedOut.TryTake(out message, 500));
         }
 
         [Fact]

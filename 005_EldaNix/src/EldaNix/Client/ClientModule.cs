@@ -538,6 +538,19 @@ namespace EldaNix.Client
                         if (OnDataReceived != null) OnDataReceived(this, msg);
                         break;
                 }
+                if (msg.StartsWith("/ACK-"))
+                {
+                    // the message this ACK answers waits for it no more
+                    lock (ackNeed)
+                    {
+                        int acked = ackNeed.IndexOf(Header.Parse(msg.Replace("/ACK-", "/H-")).MessageID);
+                        if (acked >= 0)
+                        {
+                            ackNeed.RemoveAt(acked);
+                            backLog.RemoveAt(acked);
+                        }
+                    }
+                }
                 clientDone.Set();
             }
             catch (Exception ex)
