@@ -63,5 +63,29 @@ namespace EldaNix.Tests
             Assert.False(refused.Module.isReady);
             Assert.True(new Peer(SecureClient(), SecureFixture.Port).Module.isReady);
         }
+
+        [Fact]
+        public void AnnouncesFromSeveralClientsAtOnceAllArrive()
+        {
+            Peer[] peers = new Peer[3];
+            Thread[] senders = new Thread[3];
+            for (int i = 0; i < peers.Length; i++)
+            {
+                peers[i] = new Peer(SecureClient(), SecureFixture.Port);
+                Assert.True(peers[i].WaitFor("Handshake Complete"));
+            }
+            for (int i = 0; i < senders.Length; i++)
+            {
+                Peer sender = peers[i];
+                senders[i] = new Thread(() => { for (int n = 0; n < 20; n++) sender.Module.Send("!announce " + n); });
+                senders[i].Start();
+            }
+
+            foreach (Peer peer in peers)
+            {
+                for (int n = 0; n < 60; n++)
+                    Assert.True(peer.WaitFor("", 2000));
+            }
+        }
     }
 }

@@ -85,7 +85,11 @@ namespace EldaNix.Server
                 state.stream = this.workStream;
                 state.xml = originalMessage;
                 state.originalSize = originalMessage.Length;
-                this.workStream.BeginWrite(buffer8, 0, buffer8.Length, new AsyncCallback(this.SendCallback), state);
+                // an SslStream takes one write at a time, and several threads may send to one client
+                lock (this.workStream)
+                {
+                    this.workStream.BeginWrite(buffer8, 0, buffer8.Length, new AsyncCallback(this.SendCallback), state).AsyncWaitHandle.WaitOne();
+                }
             }
             catch (Exception exception1)
             {
