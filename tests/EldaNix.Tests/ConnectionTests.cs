@@ -131,6 +131,16 @@ namespace EldaNix.Tests
         }
 
         [Fact]
+        public void ClientAckReachesTheServer()
+        {
+            Peer peer = new Peer();
+            peer.OnServer();
+
+            Assert.True(ConsoleOutput.Shows("(Receive): /ACK-MT:Test,MA:Done,MID:4,MTo:server,-/Message Processed By: tests",
+                () => peer.Module.SendACK("Test", "Done", "4", "server", "tests")));
+        }
+
+        [Fact]
         public void DisconnectedClientIsRemovedAndItsIdReused()
         {
             AsyncListener.reUsedID.Clear();
