@@ -148,10 +148,12 @@ namespace EldaNix.Tests
             ServerModule onServer = peer.OnServer();
 
             peer.Module.Disconnect();
-            for (int i = 0; i < 100 && AsyncListener.clients.Contains(onServer); i++)
+            for (int i = 0; i < 100 && onServer.WorkSocket.Connected; i++)
                 Thread.Sleep(50);
 
             Assert.DoesNotContain(onServer, AsyncListener.clients);
+            Assert.Empty(onServer.msgHandlers);
+            Assert.Throws<ObjectDisposedException>(() => onServer.WorkSocket.Available);
             Assert.Equal(peer.Module.ClientID, new Peer().Module.ClientID);
         }
 

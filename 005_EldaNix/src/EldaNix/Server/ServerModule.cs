@@ -249,7 +249,8 @@ namespace EldaNix.Server
         {
             try
             {
-                while (true)
+                // Dispose closes the socket, and the thread ends
+                while (this.workSocket.Connected)
                 {
                     this.allDone.Reset();
                     this.workStream.BeginRead(this.buffer, 0, bufferSize, new AsyncCallback(this.ReadCallback), this.workStream);
@@ -290,6 +291,8 @@ namespace EldaNix.Server
                     AsyncListener.reUsedID.Add(this.ClientID);
                     AsyncListener.clients.Remove(this);
                     AsyncListener.Logger.Info("Client Count : " + AsyncListener.clients.Count.ToString());
+                    this.Dispose();
+                    this.allDone.Set();
                     return;
                 }
                 if (bytesRead > 0)
@@ -493,6 +496,8 @@ namespace EldaNix.Server
                 module1.Dispose();
             }
             this.msgHandlers = new List<MessageHandlerModule>();
+            if (this.workStream != null) this.workStream.Close();
+            if (this.workSocket != null) this.workSocket.Close();
         }
         #endregion
 
