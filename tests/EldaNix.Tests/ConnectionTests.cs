@@ -3,6 +3,7 @@ using System.Collections.Concurrent;
 using System.Net.Sockets;
 using System.Text;
 using System.Threading;
+using System.Threading.Tasks;
 using EldaNix.Client;
 using EldaNix.MessageHandler;
 using EldaNix.Server;
@@ -155,6 +156,28 @@ namespace EldaNix.Tests
             Assert.Empty(onServer.msgHandlers);
             Assert.Throws<ObjectDisposedException>(() => onServer.WorkSocket.Available);
             Assert.Equal(peer.Module.ClientID, new Peer().Module.ClientID);
+        }
+
+        [Fact]
+        public void HandshakeInTwoReadsHoldsUpNoOtherClient()
+        {
+            using (TcpClient raw = new TcpClient("127.0.0.1", ListenerFixture.Port))
+            {
+                raw.NoDelay = true;
+                raw.ReceiveTimeout = 5000;
+                NetworkStream stream = raw.GetStream();
+                byte[] handShake = new byte[512];
+                int length = stream.Read(handShake, 0, handShake.Length);
+
+                // the server's handshake frame goes back as this client's: its header now, its gzip data later
+                stream.Write(handShake, 0, 32);
+                Task<Peer> other = Task.Run(() => new Peer());
+                Assert.True(other.Wait(5000));
+                Assert.True(other.Result.Module.isReady);
+                stream.Write(handShake, 32, length - 32);
+
+                Assert.True(stream.Read(handShake, 0, handShake.Length) > 0);
+            }
         }
 
         [Fact]

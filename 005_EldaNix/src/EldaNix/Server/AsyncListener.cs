@@ -136,6 +136,8 @@ namespace EldaNix.Server
                 Send(state.workStream, handShakeHeader.ToString() + handShake.ToString());
 
                 state.workStream.BeginRead(state.buffer, 0, 512, new AsyncCallback(ReceiveCallback), state);
+                // the handshake comes in on its own: go on accepting
+                allDone.Set();
             }
             catch (Exception ex)
             {
@@ -165,8 +167,8 @@ namespace EldaNix.Server
                 if (iRx > 0)
                 {
                     #region buffer and deBuffer Massage
-                    byte[] buffer = new byte[1024];
-                    int bufferCount = 0;
+                    byte[] buffer = state.backBuffer;
+                    int bufferCount = state.backBufferCount;
                     int bufferSize = 0;
                     string outString = string.Empty;
                     try
@@ -280,8 +282,6 @@ namespace EldaNix.Server
                                 nowClient.AddMsgHandler(module.ModuleType);
                             clients.Add(nowClient);
 
-                            allDone.Set();
-
                             byte[] received = new byte[bufferCount];
                             System.Buffer.BlockCopy(buffer, 0, received, 0, bufferCount);
                             nowClient.StartReceive(received);
@@ -290,20 +290,22 @@ namespace EldaNix.Server
                     }
                     else
                     {
+                        // the handshake is not whole yet: keep what came of it
+                        state.backBuffer = buffer;
+                        state.backBufferCount = bufferCount;
                         state.workStream.BeginRead(state.buffer, 0, 512, new AsyncCallback(ReceiveCallback), state);
                     }
                 }
                 else
                 {
-                    // closed before its handshake: let the accept loop go on
-                    allDone.Set();
+                    // closed before its handshake
+                    handler.Close();
                 }
             }
             catch (Exception ex)
             {
                 Logger.Error("ReceiveCallBack, Listner");
                 Logger.Error("Error:" + Environment.NewLine + ex.Message + Environment.NewLine + "Stack Trace:" + Environment.NewLine + ex.StackTrace);
-                allDone.Set();
             }
         }
 

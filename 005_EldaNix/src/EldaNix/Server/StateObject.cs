@@ -18,6 +18,10 @@ namespace EldaNix.Server
         // Receive buffer.  
         public byte[] buffer = new byte[BufferSize];
 
+        // What has come of the handshake frame so far.
+        public byte[] backBuffer = new byte[1024];
+        public int backBufferCount = 0;
+
         // Received data string.  
         public StringBuilder sb = new StringBuilder();
     } 
