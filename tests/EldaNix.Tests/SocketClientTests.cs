@@ -3,6 +3,7 @@ using System.Net;
 using System.Net.Sockets;
 using System.Text;
 using System.Threading;
+using System.Threading.Tasks;
 using EldaNix.Client;
 using Xunit;
 
@@ -22,6 +23,7 @@ namespace EldaNix.Tests
                 Socket server = listener.AcceptSocket();
 
                 Assert.True(ConsoleOutput.Shows("Data : hello there", () => server.Send(Encoding.ASCII.GetBytes("hello there"))));
+                Assert.True(ConsoleOutput.Shows("Read 5 bytes from socket. \n Data : again", () => server.Send(Encoding.ASCII.GetBytes("again"))));
                 client.Send("ping");
                 byte[] buffer = new byte[4];
                 server.ReceiveTimeout = 5000;
@@ -35,6 +37,17 @@ namespace EldaNix.Tests
             {
                 listener.Stop();
             }
+        }
+
+        [Fact]
+        public void ConnectReturnsWhenNoServerListens()
+        {
+            TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            EndPoint endPoint = listener.LocalEndpoint;
+            listener.Stop();
+
+            Assert.True(Task.Run(() => new AsynchronousSocketClient().Connect(endPoint)).Wait(5000));
         }
     }
 }

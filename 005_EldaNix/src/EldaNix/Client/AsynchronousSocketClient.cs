@@ -42,6 +42,8 @@ namespace EldaNix.Client
             catch (Exception e)
             {
                 Console.WriteLine(e.ToString());
+                // not connected: Connect returns all the same
+                allDone.Set();
             }
         }
         #endregion
@@ -88,6 +90,7 @@ namespace EldaNix.Client
                     if (response.IndexOf("") > -1)
                     {
                         Console.WriteLine("Read {0} bytes from socket. \n Data : {1}", response.Length, response);
+                        state.sb.Clear();
                     }
                     else
                         client.BeginReceive(state.buffer, 0, StateObject.BufferSize, SocketFlags.None, new AsyncCallback(ReceiveCallback), state);
