@@ -24,10 +24,10 @@ namespace EldaNix.Server
                 defaultHandler.Parent = this;
                 this.msgHandlers.Add(defaultHandler);
             }
-            catch (Exception exception1)
+            catch (Exception ex)
             {
                 AsyncListener.Logger.Error("ServerModule(), ");
-                AsyncListener.Logger.Error(string.Concat(new string[] { "Error:\r\n", exception1.Message, "\r\nStack Trace:\r\n", exception1.StackTrace }));
+                AsyncListener.Logger.Error("Error:\r\n" + ex.Message + "\r\nStack Trace:\r\n" + ex.StackTrace);
             }
         }
         #endregion
@@ -42,10 +42,10 @@ namespace EldaNix.Server
                 this.ClientIP = handShake.ClientIP;
                 this.ClientID = int.Parse(handShake.ClientID);
             }
-            catch (Exception exception1)
+            catch (Exception ex)
             {
                 AsyncListener.Logger.Error("HandShakeOver, ");
-                AsyncListener.Logger.Error(string.Concat(new string[] { "Error:\r\n", exception1.Message, "\r\nStack Trace:\r\n", exception1.StackTrace }));
+                AsyncListener.Logger.Error("Error:\r\n" + ex.Message + "\r\nStack Trace:\r\n" + ex.StackTrace);
             }
         }
 
@@ -53,53 +53,49 @@ namespace EldaNix.Server
         {
             try
             {
-                string originalMessage = message;
-                AsyncListener.Logger.Info("(SEND)" + originalMessage);
+                AsyncListener.Logger.Info("(SEND)" + message);
                 MemoryStream baseOutputStream = new MemoryStream();
-                ICSharpCode.SharpZipLib.GZip.GZipOutputStream stream2 = new ICSharpCode.SharpZipLib.GZip.GZipOutputStream(baseOutputStream);
-                stream2.Write(Encoding.ASCII.GetBytes(message), 0, message.Length);
-                stream2.Flush();
-                stream2.Finish();
-                byte[] buffer3 = baseOutputStream.GetBuffer();
-                byte[] data = new byte[checked((int)stream2.Length)];
-                Buffer.BlockCopy(buffer3, 0, data, 0, checked((int)stream2.Length));
+                ICSharpCode.SharpZipLib.GZip.GZipOutputStream gzipStream = new ICSharpCode.SharpZipLib.GZip.GZipOutputStream(baseOutputStream);
+                gzipStream.Write(Encoding.ASCII.GetBytes(message), 0, message.Length);
+                gzipStream.Flush();
+                gzipStream.Finish();
+                byte[] compressed = new byte[(int)gzipStream.Length];
+                Buffer.BlockCopy(baseOutputStream.GetBuffer(), 0, compressed, 0, compressed.Length);
                 Hashing.Crc32 crc = new Hashing.Crc32();
-                byte[] buffer = crc.ComputeHash(data);
-                byte[] dst = new byte[checked(8 + unchecked(buffer.Length))];
-                int num = dst.Length;
-                int num2 = checked((int)stream2.Length);
-                int num3 = checked(num + num2 + 20);
-                byte[] src = Encoding.ASCII.GetBytes(buffer.Length.ToString());
-                byte[] buffer6 = Encoding.ASCII.GetBytes(num3.ToString());
-                Buffer.BlockCopy(buffer6, 0, dst, 0, buffer6.Length);
-                Buffer.BlockCopy(src, 0, dst, 6, src.Length);
-                Buffer.BlockCopy(buffer, 0, dst, 8, buffer.Length);
-                byte[] buffer7 = Encoding.ASCII.GetBytes(message.Length.ToString());
-                byte[] buffer8 = new byte[checked((int)((stream2.Length + unchecked(dst.Length)) + 20L))];
-                Buffer.BlockCopy(dst, 0, buffer8, 0, dst.Length);
-                Buffer.BlockCopy(buffer7, 0, buffer8, dst.Length, buffer7.Length);
-                Buffer.BlockCopy(data, 0, buffer8, checked(unchecked(dst.Length) + 20), data.Length);
+                byte[] checksum = crc.ComputeHash(compressed);
+                byte[] frameHeader = new byte[8 + checksum.Length];
+                int frameSize = frameHeader.Length + compressed.Length + 20;
+                byte[] checksumLength = Encoding.ASCII.GetBytes(checksum.Length.ToString());
+                byte[] frameSizeBytes = Encoding.ASCII.GetBytes(frameSize.ToString());
+                Buffer.BlockCopy(frameSizeBytes, 0, frameHeader, 0, frameSizeBytes.Length);
+                Buffer.BlockCopy(checksumLength, 0, frameHeader, 6, checksumLength.Length);
+                Buffer.BlockCopy(checksum, 0, frameHeader, 8, checksum.Length);
+                byte[] messageLength = Encoding.ASCII.GetBytes(message.Length.ToString());
+                byte[] frame = new byte[frameSize];
+                Buffer.BlockCopy(frameHeader, 0, frame, 0, frameHeader.Length);
+                Buffer.BlockCopy(messageLength, 0, frame, frameHeader.Length, messageLength.Length);
+                Buffer.BlockCopy(compressed, 0, frame, frameHeader.Length + 20, compressed.Length);
                 testobject state = new testobject();
-                state.compressedSize = data.Length;
+                state.compressedSize = compressed.Length;
                 state.msg = message;
                 state.stream = this.workStream;
-                state.xml = originalMessage;
-                state.originalSize = originalMessage.Length;
+                state.xml = message;
+                state.originalSize = message.Length;
                 // an SslStream takes one write at a time, and several threads may send to one client
                 lock (this.workStream)
                 {
-                    this.workStream.BeginWrite(buffer8, 0, buffer8.Length, new AsyncCallback(this.SendCallback), state).AsyncWaitHandle.WaitOne();
+                    this.workStream.BeginWrite(frame, 0, frame.Length, new AsyncCallback(this.SendCallback), state).AsyncWaitHandle.WaitOne();
                 }
             }
-            catch (Exception exception1)
+            catch (Exception ex)
             {
                 AsyncListener.Logger.Error("Send, ");
-                AsyncListener.Logger.Error(string.Concat(new string[] { "Error:\r\n", exception1.Message, "\r\nStack Trace:\r\n", exception1.StackTrace }));
-                if (exception1.Message == "An existing connection was forcibly closed by the remote host")
+                AsyncListener.Logger.Error("Error:\r\n" + ex.Message + "\r\nStack Trace:\r\n" + ex.StackTrace);
+                if (ex.Message == "An existing connection was forcibly closed by the remote host")
                 {
                     this.Dispose();
                     AsyncListener.clients.Remove(this);
-                    AsyncListener.Logger.Info(string.Concat(new object[] { "Client Disconnected ID:", this.ClientID, ", IP:", this.ClientIP, ", Type:", this.ClientType }));
+                    AsyncListener.Logger.Info("Client Disconnected ID:" + this.ClientID + ", IP:" + this.ClientIP + ", Type:" + this.ClientType);
                     AsyncListener.reUsedID.Add(this.ClientID);
                     AsyncListener.Logger.Info("Client Count : " + AsyncListener.clients.Count.ToString());
                 }
@@ -119,10 +115,10 @@ namespace EldaNix.Server
                 message = message.Replace("/H-", "/ACK-");
                 this.Send(message + "Message Processed By: " + msgProcessedBy);
             }
-            catch (Exception exception1)
+            catch (Exception ex)
             {
                 AsyncListener.Logger.Error("SendACK, ");
-                AsyncListener.Logger.Error(string.Concat(new string[] { "Error:\r\n", exception1.Message, "\r\nStack Trace:\r\n", exception1.StackTrace }));
+                AsyncListener.Logger.Error("Error:\r\n" + ex.Message + "\r\nStack Trace:\r\n" + ex.StackTrace);
             }
         }
 
@@ -130,21 +126,20 @@ namespace EldaNix.Server
         {
             try
             {
-                testobject asyncState = (testobject) ar.AsyncState;
-                Stream stream = asyncState.stream;
-                stream.EndWrite(ar);
+                testobject asyncState = (testobject)ar.AsyncState;
+                asyncState.stream.EndWrite(ar);
                 Console.WriteLine("Sent {3} Kb : ({4} Kb) to {2}.", new object[] { asyncState.originalSize, asyncState.compressedSize, this.ClientIP + ":" + this.ClientID.ToString() + ", " + this.ClientName, (asyncState.originalSize / 1024f).ToString("#0.00"), (asyncState.compressedSize / 1024f).ToString("#0.00") });
             }
-            catch (Exception exception1)
+            catch (Exception ex)
             {
                 AsyncListener.Logger.Error("SendACK, ");
-                AsyncListener.Logger.Error(string.Concat(new string[] { "Error:\r\n", exception1.Message, "\r\nStack Trace:\r\n", exception1.StackTrace }));
-                AsyncListener.Logger.Error(string.Concat(new object[] { "ID:", this.ClientID, ", IP:", this.ClientIP, ", Type:", this.ClientType }));
-                if (exception1.Message == "An existing connection was forcibly closed by the remote host")
+                AsyncListener.Logger.Error("Error:\r\n" + ex.Message + "\r\nStack Trace:\r\n" + ex.StackTrace);
+                AsyncListener.Logger.Error("ID:" + this.ClientID + ", IP:" + this.ClientIP + ", Type:" + this.ClientType);
+                if (ex.Message == "An existing connection was forcibly closed by the remote host")
                 {
                     this.Dispose();
                     AsyncListener.clients.Remove(this);
-                    AsyncListener.Logger.Info(string.Concat(new object[] { "Client Disconnected ID:", this.ClientID, ", IP:", this.ClientIP, ", Type:", this.ClientType }));
+                    AsyncListener.Logger.Info("Client Disconnected ID:" + this.ClientID + ", IP:" + this.ClientIP + ", Type:" + this.ClientType);
                     AsyncListener.reUsedID.Add(this.ClientID);
                     AsyncListener.Logger.Info("Client Count : " + AsyncListener.clients.Count.ToString());
                 }
@@ -162,20 +157,20 @@ namespace EldaNix.Server
                 }
                 else
                 {
-                    foreach (MessageHandlerModule module1 in this.msgHandlers)
+                    foreach (MessageHandlerModule handler in this.msgHandlers)
                     {
-                        if (module1.msgType == Header.Parse(Message).MessageType)
+                        if (handler.msgType == Header.Parse(Message).MessageType)
                         {
-                            module1.HandleMessage(Message);
+                            handler.HandleMessage(Message);
                             break;
                         }
                     }
                 }
             }
-            catch (Exception exception1)
+            catch (Exception ex)
             {
                 AsyncListener.Logger.Error("MessageHandler, ServerModule.cs Line:280, Message:\r\n" + Message);
-                AsyncListener.Logger.Error(string.Concat(new string[] { "Error:\r\n", exception1.Message, "\r\nStack Trace:\r\n", exception1.StackTrace }));
+                AsyncListener.Logger.Error("Error:\r\n" + ex.Message + "\r\nStack Trace:\r\n" + ex.StackTrace);
             }
         }
 
@@ -183,27 +178,26 @@ namespace EldaNix.Server
         {
             try
             {
-                ModuleInfo info1 = null;
-                foreach (ModuleInfo info2 in AsyncListener.Modules)
+                ModuleInfo found = null;
+                foreach (ModuleInfo info in AsyncListener.Modules)
                 {
-                    if (info2.ModuleType == moduleName)
+                    if (info.ModuleType == moduleName)
                     {
-                        info1 = info2;
+                        found = info;
                         break;
                     }
                 }
-                if (info1 != null)
+                if (found != null)
                 {
-                    object target = info1.Module.CreateInstance(info1.ClassName);
-                    MessageHandlerModule item = (MessageHandlerModule) target;
+                    MessageHandlerModule item = (MessageHandlerModule)found.Module.CreateInstance(found.ClassName);
                     item.Parent = this;
                     this.msgHandlers.Add(item);
                 }
             }
-            catch (Exception exception1)
+            catch (Exception ex)
             {
                 AsyncListener.Logger.Error("AddMsgHandler, Modules.dll");
-                AsyncListener.Logger.Error(string.Concat(new string[] { "Error:\r\n", exception1.Message, "\r\nStack Trace:\r\n", exception1.StackTrace }));
+                AsyncListener.Logger.Error("Error:\r\n" + ex.Message + "\r\nStack Trace:\r\n" + ex.StackTrace);
             }
         }
 
@@ -214,10 +208,10 @@ namespace EldaNix.Server
                 mhm.Parent = this;
                 this.msgHandlers.Add(mhm);
             }
-            catch (Exception exception1)
+            catch (Exception ex)
             {
                 AsyncListener.Logger.Error("AddMsgHandler, MessageHandlers");
-                AsyncListener.Logger.Error(string.Concat(new string[] { "Error:\r\n", exception1.Message, "\r\nStack Trace:\r\n", exception1.StackTrace }));
+                AsyncListener.Logger.Error("Error:\r\n" + ex.Message + "\r\nStack Trace:\r\n" + ex.StackTrace);
             }
         }
         #endregion
@@ -234,14 +228,14 @@ namespace EldaNix.Server
                     Buffer.BlockCopy(received, 0, this.buffer, 0, received.Length);
                     this.Receive(received.Length);
                 }
-                Thread thread1 = new Thread(new ThreadStart(this.ReceiveThreadWork));
-                thread1.IsBackground = true;
-                thread1.Start();
+                Thread receiveThread = new Thread(new ThreadStart(this.ReceiveThreadWork));
+                receiveThread.IsBackground = true;
+                receiveThread.Start();
             }
-            catch (Exception exception1)
+            catch (Exception ex)
             {
                 AsyncListener.Logger.Error("StartReceive, ServerModule.cs Line:337");
-                AsyncListener.Logger.Error(string.Concat(new string[] { "Error:\r\n", exception1.Message, "\r\nStack Trace:\r\n", exception1.StackTrace }));
+                AsyncListener.Logger.Error("Error:\r\n" + ex.Message + "\r\nStack Trace:\r\n" + ex.StackTrace);
             }
         }
 
@@ -257,14 +251,14 @@ namespace EldaNix.Server
                     this.allDone.WaitOne();
                 }
             }
-            catch (Exception exception1)
+            catch (Exception ex)
             {
                 AsyncListener.Logger.Error("ReceiveThreadWork, ServerModule.cs Line:359");
-                AsyncListener.Logger.Error(string.Concat(new string[] { "Error:\r\n", exception1.Message, "\r\nStack Trace:\r\n", exception1.StackTrace }));
-                if (exception1.Message == "An existing connection was forcibly closed by the remote host")
+                AsyncListener.Logger.Error("Error:\r\n" + ex.Message + "\r\nStack Trace:\r\n" + ex.StackTrace);
+                if (ex.Message == "An existing connection was forcibly closed by the remote host")
                 {
                     AsyncListener.clients.Remove(this);
-                    AsyncListener.Logger.Info(string.Concat(new object[] { "Client Disconnected ID:", this.ClientID, ", IP:", this.ClientIP, ", Type:", this.ClientType }));
+                    AsyncListener.Logger.Info("Client Disconnected ID:" + this.ClientID + ", IP:" + this.ClientIP + ", Type:" + this.ClientType);
                     AsyncListener.reUsedID.Add(this.ClientID);
                     AsyncListener.Logger.Info("Client Count : " + AsyncListener.clients.Count.ToString());
                     this.Dispose();
@@ -276,18 +270,18 @@ namespace EldaNix.Server
         {
             try
             {
-                Stream asyncState = (Stream) ar.AsyncState;
+                Stream stream = (Stream)ar.AsyncState;
                 int bytesRead = 0;
                 try
                 {
-                    bytesRead = asyncState.EndRead(ar);
+                    bytesRead = stream.EndRead(ar);
                 }
                 catch
                 {
                 }
                 if (bytesRead == 0)
                 {
-                    AsyncListener.Logger.Info(string.Concat(new object[] { "Client Disconnected ID:", this.ClientID, ", IP:", this.ClientIP, ", Type:", this.ClientType }));
+                    AsyncListener.Logger.Info("Client Disconnected ID:" + this.ClientID + ", IP:" + this.ClientIP + ", Type:" + this.ClientType);
                     AsyncListener.reUsedID.Add(this.ClientID);
                     AsyncListener.clients.Remove(this);
                     AsyncListener.Logger.Info("Client Count : " + AsyncListener.clients.Count.ToString());
@@ -302,14 +296,14 @@ namespace EldaNix.Server
                     this.allDone.Set();
                 }
             }
-            catch (Exception exception1)
+            catch (Exception ex)
             {
                 AsyncListener.Logger.Error("ReadCallback, ServerModule.cs Line:514");
-                AsyncListener.Logger.Error(string.Concat(new string[] { "Error:\r\n", exception1.Message, "\r\nStack Trace:\r\n", exception1.StackTrace }));
-                if (exception1.Message == "An existing connection was forcibly closed by the remote host")
+                AsyncListener.Logger.Error("Error:\r\n" + ex.Message + "\r\nStack Trace:\r\n" + ex.StackTrace);
+                if (ex.Message == "An existing connection was forcibly closed by the remote host")
                 {
                     AsyncListener.clients.Remove(this);
-                    AsyncListener.Logger.Info(string.Concat(new object[] { "Client Disconnected ID:", this.ClientID, ", IP:", this.ClientIP, ", Type:", this.ClientType }));
+                    AsyncListener.Logger.Info("Client Disconnected ID:" + this.ClientID + ", IP:" + this.ClientIP + ", Type:" + this.ClientType);
                     AsyncListener.reUsedID.Add(this.ClientID);
                     AsyncListener.Logger.Info("Client Count : " + AsyncListener.clients.Count.ToString());
                     this.Dispose();
@@ -323,7 +317,7 @@ namespace EldaNix.Server
         /// </summary>
         private void Receive(int bytesRead)
         {
-            string str2 = string.Empty;
+            string decoded = string.Empty;
             try
             {
                 this.bbmsgSize = int.Parse(Encoding.ASCII.GetString(this.buffer, 0, 6));
@@ -336,11 +330,11 @@ namespace EldaNix.Server
                 }
                 else
                 {
-                    byte[] initialValue = new byte[checked(this.backBufferCount + bytesRead)];
-                    Buffer.BlockCopy(this.backBuffer, 0, initialValue, 0, this.backBufferCount);
-                    Buffer.BlockCopy(this.buffer, 0, initialValue, this.backBufferCount, bytesRead);
-                    this.bbmsgSize = int.Parse(Encoding.ASCII.GetString(initialValue, 0, 6));
-                    initialValue = null;
+                    byte[] joined = new byte[this.backBufferCount + bytesRead];
+                    Buffer.BlockCopy(this.backBuffer, 0, joined, 0, this.backBufferCount);
+                    Buffer.BlockCopy(this.buffer, 0, joined, this.backBufferCount, bytesRead);
+                    this.bbmsgSize = int.Parse(Encoding.ASCII.GetString(joined, 0, 6));
+                    joined = null;
                 }
             }
             if (this.bbmsgSize > (this.backBufferCount + bytesRead))
@@ -354,8 +348,8 @@ namespace EldaNix.Server
                 this.EnsureBackBufferCapacity(this.backBufferCount + bytesRead);
                 Buffer.BlockCopy(this.buffer, 0, this.backBuffer, this.backBufferCount, bytesRead);
                 this.backBufferCount += bytesRead;
-                str2 = deflateBytes(this.backBuffer);
-                this.backBuffer = new byte[0x2800];
+                decoded = deflateBytes(this.backBuffer);
+                this.backBuffer = new byte[10240];
                 this.backBufferCount = 0;
                 this.bbmsgSize = 0;
             }
@@ -374,7 +368,7 @@ namespace EldaNix.Server
                     count = int.Parse(Encoding.ASCII.GetString(this.backBuffer, 0, 6));
                     if (count <= 0)
                     {
-                        this.backBuffer = new byte[0x2800];
+                        this.backBuffer = new byte[10240];
                         this.backBufferCount = 0;
                         this.bbmsgSize = 0;
                         throw new InvalidDataException("Invalid frame size: " + count.ToString());
@@ -384,31 +378,31 @@ namespace EldaNix.Server
                         this.bbmsgSize = count;
                         break;
                     }
-                    byte[] dst = new byte[count];
-                    Buffer.BlockCopy(this.backBuffer, 0, dst, 0, count);
-                    string str3 = deflateBytes(dst);
-                    str2 = str2 + str3.Trim() + "<delem>";
+                    byte[] frame = new byte[count];
+                    Buffer.BlockCopy(this.backBuffer, 0, frame, 0, count);
+                    string message = deflateBytes(frame);
+                    decoded = decoded + message.Trim() + "<delem>";
                     this.backBufferCount -= count;
                     if (this.backBufferCount == 0)
                     {
                         this.bbmsgSize = 0;
-                        this.backBuffer = new byte[0x2800];
+                        this.backBuffer = new byte[10240];
                         break;
                     }
-                    byte[] buffer3 = new byte[this.backBufferCount];
-                    Buffer.BlockCopy(this.backBuffer, count, buffer3, 0, buffer3.Length);
-                    this.backBuffer = new byte[Math.Max(0x2800, this.backBufferCount)];
-                    Buffer.BlockCopy(buffer3, 0, this.backBuffer, 0, this.backBufferCount);
+                    byte[] rest = new byte[this.backBufferCount];
+                    Buffer.BlockCopy(this.backBuffer, count, rest, 0, rest.Length);
+                    this.backBuffer = new byte[Math.Max(10240, this.backBufferCount)];
+                    Buffer.BlockCopy(rest, 0, this.backBuffer, 0, this.backBufferCount);
                 }
             }
             this.buffer = new byte[bufferSize];
-            if (str2 != string.Empty)
+            if (decoded != string.Empty)
             {
-                string[] strArray = str2.Split(new string[] { "<delem>" }, StringSplitOptions.RemoveEmptyEntries);
-                for (int i = 0; i < strArray.Length; i++)
+                string[] messages = decoded.Split(new string[] { "<delem>" }, StringSplitOptions.RemoveEmptyEntries);
+                for (int i = 0; i < messages.Length; i++)
                 {
-                    AsyncListener.Logger.Info("(RECEIVE)" + strArray[i]);
-                    this.MessageHandler(strArray[i]);
+                    AsyncListener.Logger.Info("(RECEIVE)" + messages[i]);
+                    this.MessageHandler(messages[i]);
                 }
             }
         }
@@ -425,39 +419,37 @@ namespace EldaNix.Server
         {
             try
             {
-                int num = int.Parse(Encoding.ASCII.GetString(wBuffer, 0, 6));
-                int num2 = int.Parse(Encoding.ASCII.GetString(wBuffer, 6, 2));
-                byte[] dst = new byte[num2];
-                Buffer.BlockCopy(wBuffer, 8, dst, 0, num2);
-                byte[] buffer2 = new byte[0x14];
-                Buffer.BlockCopy(wBuffer, checked(8 + num2), buffer2, 0, 20);
-                byte[] data = new byte[checked((num - (8 + num2)) - 20)];
-                checked {
-                    Buffer.BlockCopy(wBuffer, (8 + num2) + 20, data, 0, num - ((8 + num2) + 20));
-                }
-                int count = int.Parse(Encoding.ASCII.GetString(buffer2));
+                int frameSize = int.Parse(Encoding.ASCII.GetString(wBuffer, 0, 6));
+                int checksumLength = int.Parse(Encoding.ASCII.GetString(wBuffer, 6, 2));
+                byte[] checksum = new byte[checksumLength];
+                Buffer.BlockCopy(wBuffer, 8, checksum, 0, checksumLength);
+                byte[] messageLength = new byte[20];
+                Buffer.BlockCopy(wBuffer, 8 + checksumLength, messageLength, 0, 20);
+                byte[] compressed = new byte[frameSize - (8 + checksumLength + 20)];
+                Buffer.BlockCopy(wBuffer, 8 + checksumLength + 20, compressed, 0, frameSize - (8 + checksumLength + 20));
+                int count = int.Parse(Encoding.ASCII.GetString(messageLength));
                 if (count < 0)
                 {
                     throw new InvalidDataException("Invalid message size: " + count.ToString());
                 }
-                byte[] buffer4 = new byte[Math.Min(count, 0x1000)];
+                byte[] chunk = new byte[Math.Min(count, 4096)];
                 MemoryStream output = new MemoryStream();
-                MemoryStream stream = new MemoryStream(data);
-                stream.Seek(0L, SeekOrigin.Begin);
-                ICSharpCode.SharpZipLib.GZip.GZipInputStream stream2 = new ICSharpCode.SharpZipLib.GZip.GZipInputStream(stream);
-                int num5 = count;
-                int num3;
-                while ((num5 > 0) && ((num3 = stream2.Read(buffer4, 0, Math.Min(buffer4.Length, num5))) > 0))
+                MemoryStream input = new MemoryStream(compressed);
+                input.Seek(0L, SeekOrigin.Begin);
+                ICSharpCode.SharpZipLib.GZip.GZipInputStream gzipStream = new ICSharpCode.SharpZipLib.GZip.GZipInputStream(input);
+                int remaining = count;
+                int read;
+                while ((remaining > 0) && ((read = gzipStream.Read(chunk, 0, Math.Min(chunk.Length, remaining))) > 0))
                 {
-                    output.Write(buffer4, 0, num3);
-                    num5 -= num3;
+                    output.Write(chunk, 0, read);
+                    remaining -= read;
                 }
-                return Encoding.ASCII.GetString(output.GetBuffer(), 0, checked((int)output.Length));
+                return Encoding.ASCII.GetString(output.GetBuffer(), 0, (int)output.Length);
             }
-            catch (Exception exception1)
+            catch (Exception ex)
             {
                 AsyncListener.Logger.Error("deflateBytes, ServerModule.cs Line:562");
-                AsyncListener.Logger.Error(string.Concat(new string[] { "Error:\r\n", exception1.Message, "\r\nStack Trace:\r\n", exception1.StackTrace }));
+                AsyncListener.Logger.Error("Error:\r\n" + ex.Message + "\r\nStack Trace:\r\n" + ex.StackTrace);
                 return "";
             }
         }
@@ -491,9 +483,9 @@ namespace EldaNix.Server
         #region Dispose
         public void Dispose()
         {
-            foreach (MessageHandlerModule module1 in this.msgHandlers)
+            foreach (MessageHandlerModule handler in this.msgHandlers)
             {
-                module1.Dispose();
+                handler.Dispose();
             }
             this.msgHandlers = new List<MessageHandlerModule>();
             if (this.workStream != null) this.workStream.Close();
@@ -506,13 +498,13 @@ namespace EldaNix.Server
         private ManualResetEvent allDone = new ManualResetEvent(false);
         public string ClientName = "Test Name";
         public string ClientType = "Default Server Module";
-        private const int bufferSize = 0x400;
+        private const int bufferSize = 1024;
         public string ClientIP = string.Empty;
         public int ClientID = -1;
         private Socket workSocket = null;
         private Stream workStream = null;
-        private byte[] buffer = new byte[0x400];
-        private byte[] backBuffer = new byte[0x2800];
+        private byte[] buffer = new byte[bufferSize];
+        private byte[] backBuffer = new byte[10240];
         private int backBufferCount = 0;
         private int bbmsgSize = 0;
         private StringBuilder sb = new StringBuilder();
