@@ -265,7 +265,6 @@ namespace EldaNix.Client
             try
             {
                 // Retrieve the state object and the client socket from the asynchronous state object.
-                string content = string.Empty;
                 StateObject state = (StateObject)ar.AsyncState;
                 Socket client = state.workSocket;
 
@@ -385,8 +384,6 @@ namespace EldaNix.Client
                         }
                     }
 
-                    content = string.Empty;
-
                     // Signal that all bytes have been received.
                     receiveDone.Set();
 
@@ -466,7 +463,6 @@ namespace EldaNix.Client
                 // make tmpStream for unzipping compressed data
                 MemoryStream tmpStream = new MemoryStream(dBuf);
                 tmpStream.Seek(0, SeekOrigin.Begin);
-                string mp = Encoding.ASCII.GetString(dBuf);
                 GZipInputStream gzStream = new GZipInputStream(tmpStream);
 
                 // uncompress msg
@@ -570,13 +566,7 @@ namespace EldaNix.Client
                 if (_isReady)
                 {
                     clientDone.Reset();
-                    string str = message;
-
                     //compressing bytes
-                    byte[] dataBufferInput = Encoding.ASCII.GetBytes(message);
-
-                    byte[] dataBufferOutput = new byte[message.Length];
-
                     MemoryStream tmpStream = new MemoryStream();
                     GZipOutputStream gzos = new GZipOutputStream(tmpStream);
                     gzos.Write(System.Text.Encoding.ASCII.GetBytes(message), 0, message.Length);

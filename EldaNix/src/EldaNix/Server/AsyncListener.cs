@@ -135,7 +135,7 @@ namespace EldaNix.Server
 
                 Send(state.workStream, handShakeHeader.ToString() + handShake.ToString());
 
-                state.workStream.BeginRead(state.buffer, 0, 512, new AsyncCallback(ReceiveCallback), state);
+                state.workStream.BeginRead(state.buffer, 0, StateObject.BufferSize, new AsyncCallback(ReceiveCallback), state);
                 // the handshake comes in on its own: go on accepting
                 allDone.Set();
             }
@@ -153,7 +153,6 @@ namespace EldaNix.Server
         {
             try
             {
-                String content = string.Empty;
                 StateObject state = (StateObject)ar.AsyncState;
                 Socket handler = state.workSocket;
                 int iRx = 0;
@@ -293,7 +292,7 @@ namespace EldaNix.Server
                         // the handshake is not whole yet: keep what came of it
                         state.backBuffer = buffer;
                         state.backBufferCount = bufferCount;
-                        state.workStream.BeginRead(state.buffer, 0, 512, new AsyncCallback(ReceiveCallback), state);
+                        state.workStream.BeginRead(state.buffer, 0, StateObject.BufferSize, new AsyncCallback(ReceiveCallback), state);
                     }
                 }
                 else
@@ -334,8 +333,6 @@ namespace EldaNix.Server
                 MemoryStream nowStrream = new MemoryStream(rBuffer);
                 nowStrream.Seek(0, SeekOrigin.Begin);
 
-                String nowStreamString = Encoding.ASCII.GetString(rBuffer);
-
                 GZipInputStream gzipinput = new GZipInputStream(nowStrream);
                 int numRead = 0;
                 int numRemain = nowBytes.Length;
@@ -368,11 +365,6 @@ namespace EldaNix.Server
             try
             {
                 Logger.Info("(SEND)" + message);
-                // Convert the string data to byte data using ASCII encoding.
-                byte[] wBuffer = Encoding.ASCII.GetBytes(message);
-
-                byte[] rBuffer = new byte[(message.Length)];
-
                 MemoryStream nowStream = new MemoryStream();
                 GZipOutputStream gzipout = new GZipOutputStream(nowStream);
                 gzipout.Write(Encoding.ASCII.GetBytes(message), 0, message.Length);
