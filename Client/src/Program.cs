@@ -25,18 +25,18 @@ namespace Client
 
             Console.WriteLine("Type !q to quit.\r\n!commands for a list of commands.");
             // Set up the send-loop
-            string hmm = string.Empty;
+            string line = string.Empty;
 
             // Loop until the user decides they have had enough
-            while (hmm.ToUpper() != "!Q")
+            while (line.ToUpper() != "!Q")
             {
                 Console.Write("send: ");
-                hmm = Console.ReadLine();
+                line = Console.ReadLine();
 
-                if (hmm.ToUpper() == "!Q")
+                if (line.ToUpper() == "!Q")
                     continue;
 
-                conn.Send(hmm);
+                conn.Send(line);
             }
 
             // End the connection
