@@ -109,7 +109,7 @@ namespace Logging
 		
 		public bool Info(String Message)
 		{
-			if((int)logLvl <= 0)
+			if(logLvl <= LogType.INFO)
 			{
 				if(eventLog)
 				{
@@ -123,7 +123,7 @@ namespace Logging
 
 		public bool Warn(String Message)
 		{
-			if((int)logLvl <= 1)
+			if(logLvl <= LogType.WARNING)
 			{
 				if(eventLog)
 				{
@@ -137,7 +137,7 @@ namespace Logging
 		
 		public bool Error(String Message)
 		{
-			if((int)logLvl <= 2)
+			if(logLvl <= LogType.ERROR)
 			{
 				if(eventLog)
 				{
@@ -151,7 +151,7 @@ namespace Logging
 
 		public bool Fatal(String Message)
 		{
-			if((int)logLvl <= 3)
+			if(logLvl <= LogType.FATAL)
 			{
 				if(eventLog)
 				{
